@@ -35,6 +35,14 @@ namespace Onvif
         public const string xmlDeviceIOService = "http://www.onvif.org/ver10/deviceIO/wsdl";       
 
         /// <summary>
+        /// Seconds to wait for the camera's clock when the time offset is read.
+        /// </summary>
+        public static class ConvertFrom
+        {
+            public const int CONVERT_FROM_LOCAL = 5;
+        }
+
+        /// <summary>
         /// Runs the request once and retries exactly once, after 200 ms, only when the result is
         /// AUTHENTICATION_ERROR or UNKOWN_ERROR. TIMEOUT_REACHED and OK are returned as they are.
         /// The retry builds a new message, so it carries a fresh nonce and Created time.

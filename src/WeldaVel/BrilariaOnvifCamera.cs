@@ -48,8 +48,9 @@ namespace WeldaVel
         private void initTimeOffset()
         {
             Onvif.OnvifStdOperations onvifPtzService = new Onvif.OnvifStdOperations();
-            // Authentication is switched off for this one request and set back to true afterwards,
-            // whatever value the constructor was given.
+            // Authentication is switched off for this one request and set back to the value the
+            // constructor was given afterwards.
+            bool bAuth = this.authentication;
             this.authentication = false;
             string xmlResponse;
             onvifPtzService.GetDateAndTime(this, Onvif.OnvifStdOperations.ConvertFrom.CONVERT_FROM_LOCAL, out xmlResponse);
@@ -90,7 +91,7 @@ namespace WeldaVel
                 this.timeOffset = this.timeOffset = TimeSpan.Zero;
             }
 
-            this.authentication = true;
+            this.authentication = bAuth;
         }
 
         /// <summary>

@@ -197,8 +197,7 @@ namespace WeldaVel{
 			//open all dir to copy contents.
 			foreach (string dir in Directory.GetDirectories(dirToCopy))
 			{
-				// The destination name comes from the part after the last backslash, so paths must
-				// use "\\" separators.
+				// The destination name comes from the part after the last "\\" or "/".
 				CopyDirectoryOnlyExtensions(dir, dirCopied+"\\"+GetLastFolderRoot(dir), extensionToCopy, excludeDirectories);
 				
 			}
@@ -413,10 +412,10 @@ namespace WeldaVel{
 		}
 
 		public static string GetLastFolderRoot(string fullPath) {
-			int pos = fullPath.LastIndexOf("\\");
+			int pos = fullPath.LastIndexOfAny(new char[] { '\\', '/' });
 
-			// With no backslash, pos is -1 and the whole string is returned. For example,
-			// "C:\\a\\b.txt" gives "b.txt" and "b.txt" gives "b.txt".
+			// The path is split at its last "\\" or "/". With neither, pos is -1 and the whole
+			// string is returned. For example, "C:\\a\\b.txt" and "/a/b.txt" give "b.txt".
 			return fullPath.Substring(pos + 1);
 		}
 

@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Onvif;
 using WeldaVel;
 using Xunit;
@@ -21,11 +18,7 @@ namespace WeldaVel.Tests
 
         public CameraFixture()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            this.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
+            this.Port = Temp.FreePort();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "onvif_camera.py")))
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
@@ -173,11 +166,7 @@ namespace WeldaVel.Tests
         {
             Assert.Equal(ONVIF_RETURN.AUTHENTICATION_ERROR, this.m_onvif.GetDeviceInformation(this.m_fixture.Camera("wrong"), 5, out this.m_response));
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BrilariaOnvifCamera silent = new BrilariaOnvifCamera("127.0.0.1", closedPort, "admin", "admin", true);
+            BrilariaOnvifCamera silent = new BrilariaOnvifCamera("127.0.0.1", Temp.FreePort(), "admin", "admin", true);
             Assert.Equal(ONVIF_RETURN.TIMEOUT_REACHED, this.m_onvif.GetDeviceInformation(silent, 1, out this.m_response));
         }
     }

@@ -39,9 +39,9 @@ OPERATIONS = {
 
 
 class Fault(Exception):
-    def __init__(self, subcode, reason, status="400 Bad Request"):
+    def __init__(self, subcode, reason):
         super().__init__(reason)
-        self.subcode, self.reason, self.status = subcode, reason, status
+        self.subcode, self.reason = subcode, reason
 
 
 def local(tag):
@@ -299,13 +299,10 @@ class Handler(socketserver.StreamRequestHandler):
             name, _, value = line.decode("ascii", "replace").partition(":")
             headers[name.strip().lower()] = value.strip()
         body = self.rfile.read(int(headers.get("content-length", "0")))
-        status = "200 OK"
         try:
-            content = envelope(self.server.camera.handle(request_line[1] if len(request_line) > 1 else "", body))
-        except Fault as error:
-            status, content = error.status, fault(error)
-        except Exception as error:  # a request the camera cannot read
-            status, content = "400 Bad Request", fault(Fault("ter:InvalidArgs", str(error)))
+            status, content = "200 OK", envelope(self.server.camera.handle(request_line[1] if len(request_line) > 1 else "", body))
+        except Exception as error:  # a fault, or a request the camera cannot read
+            status, content = "400 Bad Request", fault(error if isinstance(error, Fault) else Fault("ter:InvalidArgs", str(error)))
         payload = content.encode("utf-8")
         self.wfile.write(("HTTP/1.1 %s\r\nContent-Type: application/soap+xml; charset=utf-8\r\n"
                           "Content-Length: %d\r\nConnection: close\r\n\r\n" % (status, len(payload))).encode("ascii")

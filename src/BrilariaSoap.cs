@@ -27,10 +27,9 @@ static class BrilariaSoap
     public static string SendSOAPWithAnswer(string ip, int port, string msg, int timeoutSeconds)
         {
         string temp = null;
-        TcpClient sock = new TcpClient();
+        TcpClient sock = null;
         try
         {
-            // This replaces the client created above, which is never connected.
             sock = GetConnectionTimeOut(ip, port, timeoutSeconds);
             if (sock == null)
                 {
@@ -40,13 +39,14 @@ static class BrilariaSoap
             // connection.
             NetworkStream stream = SendSOAPBytes(msg, ref sock, timeoutSeconds);
             temp = getSOAPAnswer(ref stream, sock.ReceiveBufferSize, timeoutSeconds);
-            // The socket is closed only on success. Every failure path returns an empty string
-            // instead of throwing.
+            // Every failure path closes the socket and returns an empty string instead of throwing.
             sock.Close();
             return temp;
             }
         catch
             {
+            if (sock != null)
+                { sock.Close(); }
             return "";
             }
         }
@@ -332,7 +332,30 @@ static class BrilariaSoap
         // The header up to the first "<" is searched case-insensitively for "Content-Length:", and
         // the text after it is split on whitespace, so the length may follow after any number of
         // spaces.
-        String[] split = camerahttp.Substring(camerahttp.ToLower().IndexOf(delimiterChars[0].ToLower()) + delimiterChars[0].Length).Split(new Char[] { });
+        int lengthAt = camerahttp.ToLower().IndexOf(delimiterChars[0].ToLower());
+        if (lengthAt == -1)
+        {
+            // Without Content-Length the reply ends when the camera closes the connection, as the
+            // request's "Connection: Close" asks. A chunked body is joined back from its chunks,
+            // each a hex size line and that many bytes, up to the chunk of size 0.
+            while ((readBytesSize = stream.Read(readBytes, 0, streamSize)) > 0)
+                returnvalue.AppendFormat("{0}", System.Text.Encoding.ASCII.GetString(readBytes, 0, readBytesSize));
+            if (!camerahttp.ToLower().Contains("chunked"))
+                return returnvalue.ToString();
+
+            string chunked = returnvalue.ToString();
+            int at = chunked.IndexOf("\r\n\r\n") + 4;
+            int chunkSize;
+            returnvalue.Length = at;
+            while ((chunkSize = Convert.ToInt32(chunked.Substring(at, chunked.IndexOf("\r\n", at) - at), 16)) > 0)
+            {
+                at = chunked.IndexOf("\r\n", at) + 2;
+                returnvalue.Append(chunked, at, chunkSize);
+                at += chunkSize + 2;
+            }
+            return returnvalue.ToString();
+        }
+        String[] split = camerahttp.Substring(lengthAt + delimiterChars[0].Length).Split(new Char[] { });
 
         int wStr = 0;
         // Tokens are skipped until one is numeric. An empty token from a double space is skipped

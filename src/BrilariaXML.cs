@@ -33,14 +33,13 @@ class BrilariaXML
             architecture = Content[i];
 
             // The kept ranges are tab, line feed, carriage return and the character ranges XML
-            // allows. A surrogate half falls outside them, so a character above 0xFFFF loses both
-            // halves, and the final range can never match a single char.
+            // allows. A character above 0xFFFF is two surrogate halves, kept only as a pair.
             if (Microsoft.VisualBasic.Strings.AscW(architecture) == 9 |
                 Microsoft.VisualBasic.Strings.AscW(architecture) == 10 |
                 Microsoft.VisualBasic.Strings.AscW(architecture) == 13 |
                 (Microsoft.VisualBasic.Strings.AscW(architecture) >= 0x20 & Microsoft.VisualBasic.Strings.AscW(architecture) <= 0xD7FF) |
                 (Microsoft.VisualBasic.Strings.AscW(architecture) >= 0xE000 & Microsoft.VisualBasic.Strings.AscW(architecture) <= 0xFFFD) |
-                (Microsoft.VisualBasic.Strings.AscW(architecture) >= 0x10000 & Microsoft.VisualBasic.Strings.AscW(architecture) <= 0x10FFFF))
+                char.IsSurrogatePair(Content, i) | (i > 0 && char.IsSurrogatePair(Content, i - 1)))
                 {
                 SB.Append(architecture);
                 }

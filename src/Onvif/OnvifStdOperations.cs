@@ -266,7 +266,7 @@ namespace Onvif
                     break;
                 case ONVIF_SERVICE.DEVICE_IO:
                     onvifPath = String.IsNullOrEmpty(onvifCam.deviceIOService) ? "/onvif/deviceio_service" : onvifCam.deviceIOService;
-                    version = "ver10/deviceio_service";
+                    version = "ver10/deviceIO";
                     break;
 
             }
@@ -303,7 +303,8 @@ namespace Onvif
             // "2024-01-02T03:04:05Z" expected by the Created element.
             created = now.ToString("u").Replace(" ", "T");
             byte[] nonceBytes = new byte[4];
-            new RNGCryptoServiceProvider().GetBytes(nonceBytes);
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(nonceBytes);
             // Masking with int.MaxValue clears the sign bit so the nonce is a non-negative decimal
             // string, for example "123456789". The digest and the Nonce element both use these
             // same text bytes, not the random bytes.
@@ -311,11 +312,12 @@ namespace Onvif
             // Encoding.Default is the system ANSI code page. A password with non-ASCII characters
             // hashes differently from a camera that uses UTF-8.
             byte[] hashedDataBytes = sha1Obj.ComputeHash(Encoding.Default.GetBytes(nonce + created + onvifCam.password));
+            sha1Obj.Dispose();
             byte[] plainTextBytes = System.Text.Encoding.Default.GetBytes(nonce);
 
             retMsg = "<Security s:mustUnderstand=" + Chr(34) + "1" + Chr(34) + " xmlns=" + Chr(34) + OnvifStdOperations.xmlWSS + Chr(34) + ">";
             retMsg += @"<UsernameToken>";
-            retMsg += @"<Username>" + onvifCam.user + "</Username>";
+            retMsg += @"<Username>" + System.Security.SecurityElement.Escape(onvifCam.user) + "</Username>";
             retMsg += @"<Password Type=" + Microsoft.VisualBasic.Strings.Chr(34) + OnvifStdOperations.xmlWSSTokenProfile + Microsoft.VisualBasic.Strings.Chr(34) + ">" + Convert.ToBase64String(hashedDataBytes) + @"</Password>";
             retMsg += @"<Nonce EncodingType=" + Microsoft.VisualBasic.Strings.Chr(34) + OnvifStdOperations.xmlWSSEncoding + Microsoft.VisualBasic.Strings.Chr(34) + ">" + Convert.ToBase64String(plainTextBytes) + @"</Nonce>";
             retMsg += @"<Created xmlns=" + Microsoft.VisualBasic.Strings.Chr(34) + OnvifStdOperations.xmlWSSUtility + Microsoft.VisualBasic.Strings.Chr(34) + ">" + created + @"</Created>";
@@ -387,8 +389,8 @@ namespace Onvif
             string retMsg = null;
             retMsg = @"<CreateUsers xmlns=" + Chr(34) + OnvifStdOperations.xmlDeviceService + Chr(34) + ">";
             retMsg += "<User>";
-            retMsg += "<Username xmlns=" + Chr(34) + OnvifStdOperations.xmlOnvifSchema + Chr(34) + ">" + userName + "</Username>";
-            retMsg += "<Password xmlns=" + Chr(34) + OnvifStdOperations.xmlOnvifSchema + Chr(34) + ">" + password + "</Password>";
+            retMsg += "<Username xmlns=" + Chr(34) + OnvifStdOperations.xmlOnvifSchema + Chr(34) + ">" + System.Security.SecurityElement.Escape(userName) + "</Username>";
+            retMsg += "<Password xmlns=" + Chr(34) + OnvifStdOperations.xmlOnvifSchema + Chr(34) + ">" + System.Security.SecurityElement.Escape(password) + "</Password>";
             retMsg += "<UserLevel xmlns=" + Chr(34) + OnvifStdOperations.xmlOnvifSchema + Chr(34) + ">" + level + "</UserLevel>";
             retMsg += "</User>";
             retMsg += "</CreateUsers>";

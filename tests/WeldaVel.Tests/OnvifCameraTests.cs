@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Onvif;
 using WeldaVel;
 using Xunit;
@@ -113,6 +117,13 @@ namespace WeldaVel.Tests
             Assert.Equal(ONVIF_RETURN.OK, this.m_onvif.CreateUsers(camera, "operator", "secret", "Operator", 5, out this.m_response));
             Assert.Equal(ONVIF_RETURN.OK, this.m_onvif.GetUsers(camera, 5, out this.m_response));
             Assert.Contains("<tt:Username>operator</tt:Username>", this.m_response);
+
+            // XML special characters in a new user's name and password reach the camera as they are.
+            Assert.Equal(ONVIF_RETURN.OK, this.m_onvif.CreateUsers(camera, "ops&co", "p<w>", "Operator", 5, out this.m_response));
+            this.m_onvif.GetUsers(camera, 5, out this.m_response);
+            Assert.Contains("<tt:Username>ops&amp;co</tt:Username>", this.m_response);
+            BrilariaOnvifCamera newUser = new BrilariaOnvifCamera("127.0.0.1", this.m_fixture.Port, "ops&co", "p<w>", true);
+            Assert.Equal(ONVIF_RETURN.OK, this.m_onvif.GetDeviceInformation(newUser, 5, out this.m_response));
         }
 
         [Fact]
@@ -159,6 +170,45 @@ namespace WeldaVel.Tests
             BrilariaOnvifCamera camera = this.FilledCamera();
             Assert.Equal(ONVIF_RETURN.OK, this.m_onvif.GetConfigurations(camera, 5, out this.m_response));
             Assert.Contains("PTZConfiguration token=\"PTZConfig_1\"", this.m_response);
+        }
+
+        /// <summary>
+        /// A camera that answers every request with the same reply, then closes the connection.
+        /// </summary>
+        private static int CameraAnswering(string reply)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        byte[] buffer = new byte[65536];
+                        string request = "";
+                        while (!request.Contains("</s:Envelope>"))
+                            request += Encoding.ASCII.GetString(buffer, 0, client.GetStream().Read(buffer, 0, buffer.Length));
+                        byte[] answer = Encoding.ASCII.GetBytes(reply);
+                        client.GetStream().Write(answer, 0, answer.Length);
+                    }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ReplyWithoutContentLengthIsReadToItsEnd(bool chunked)
+        {
+            string body = "<env:Envelope xmlns:env=\"http://www.w3.org/2003/05/soap-envelope\"><env:Body><tds:GetDeviceInformationResponse xmlns:tds=\""
+                + OnvifStdOperations.xmlDeviceService + "\"><tds:Manufacturer>Far</tds:Manufacturer></tds:GetDeviceInformationResponse></env:Body></env:Envelope>";
+            string reply = chunked
+                ? "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n10\r\n" + body.Substring(0, 16) + "\r\n" + (body.Length - 16).ToString("x") + "\r\n" + body.Substring(16) + "\r\n0\r\n\r\n"
+                : "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n" + body;
+            BrilariaOnvifCamera camera = new BrilariaOnvifCamera("127.0.0.1", CameraAnswering(reply), "admin", "admin", true);
+
+            Assert.Equal(ONVIF_RETURN.OK, this.m_onvif.GetDeviceInformation(camera, 5, out this.m_response));
+            Assert.Equal("Far", BrilariaSoap.GetNodesFromSOAPMessage(this.m_response, "Manufacturer", OnvifStdOperations.xmlDeviceService).Item(0).InnerText);
         }
 
         [Fact]

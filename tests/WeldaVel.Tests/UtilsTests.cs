@@ -94,9 +94,11 @@ namespace WeldaVel.Tests
         }
 
         [Fact]
-        public void RemoveIllegalXMLCharactersDropsControlCharacters()
+        public void RemoveIllegalXMLCharactersKeepsOnlyLegalCharacters()
         {
             Assert.Equal("a\tb", BrilariaXML.RemoveIllegalXMLCharacters("a\u0001\tb"));
+            // A character above 0xFFFF keeps both its halves; a half alone is dropped.
+            Assert.Equal("a\U0001F600b", BrilariaXML.RemoveIllegalXMLCharacters("a\U0001F600\uD83Db"));
         }
     }
 }

@@ -21,9 +21,11 @@ namespace WeldaVel.BrilariaCommCS
     public class TCPMessages
     {
         private bool m_bListen;
-        private BrilariaBytesComm m_recvBytes;
-        private BrilariaBytesComm m_sendBytes;
-        private byte[] m_sizeBytes;
+        // Each client session runs on a thread of its own and gets its own buffers there, and a
+        // handler's SetAnswer, called on that thread, fills that session's answer.
+        [ThreadStatic] private static BrilariaBytesComm m_recvBytes;
+        [ThreadStatic] private static BrilariaBytesComm m_sendBytes;
+        [ThreadStatic] private static byte[] m_sizeBytes;
         public event EventHandler NewTCPMsg;
         private ManualResetEvent tcpClientConnected = new ManualResetEvent(false);
 
@@ -52,10 +54,6 @@ namespace WeldaVel.BrilariaCommCS
             try
             {
                 server = new TcpListener(IPAddress.Any, port);
-
-                this.m_sizeBytes = new byte[4];
-                this.m_recvBytes = new BrilariaBytesComm();
-                this.m_sendBytes = new BrilariaBytesComm();
 
                 // Start listening for client requests.
                 server.Start();
@@ -104,6 +102,7 @@ namespace WeldaVel.BrilariaCommCS
         /// </summary>
         public void DoAcceptTcpClientCallback(IAsyncResult ar)
         {
+            TcpClient client = null;
             try
             {
                 if (!this.m_bListen)
@@ -113,42 +112,65 @@ namespace WeldaVel.BrilariaCommCS
                 TcpListener listener = (TcpListener)ar.AsyncState;
 
                 // End the operation.
-                TcpClient client = listener.EndAcceptTcpClient(ar);
+                client = listener.EndAcceptTcpClient(ar);
 
                 client.ReceiveTimeout = 20000;
                 NetworkStream stream = client.GetStream();
 
-                while (stream.Read(this.m_sizeBytes, 0, 4) != 0)
+                m_sizeBytes = new byte[4];
+                m_recvBytes = new BrilariaBytesComm();
+                m_sendBytes = new BrilariaBytesComm();
+
+                // The prefix and the payload may each arrive over several reads.
+                while (ReadAll(stream, m_sizeBytes, 4) == 4)
                 {
-                    int length = BitConverter.ToInt16(this.m_sizeBytes, 0);
+                    int length = BitConverter.ToInt16(m_sizeBytes, 0);
                     // A length that does not fit the 1024-byte buffer ends the session.
-                    if (length < 0 || length > this.m_recvBytes.m_bytes.Length)
+                    if (length < 0 || length > m_recvBytes.m_bytes.Length)
                         break;
 
-                    this.m_recvBytes.m_iLength = length;
-                    stream.Read(this.m_recvBytes.m_bytes, 0, this.m_recvBytes.m_iLength);
+                    m_recvBytes.m_iLength = length;
+                    if (ReadAll(stream, m_recvBytes.m_bytes, m_recvBytes.m_iLength) < length)
+                        break;
 
                     // Handlers answer by calling SetAnswer. A zero length afterwards means no
                     // handler answered, and "NO_ANSWER" is sent.
-                    this.m_sendBytes.m_iLength = 0;
+                    m_sendBytes.m_iLength = 0;
                     EventHandler newTCPMsg = NewTCPMsg;
                     if (newTCPMsg != null)
-                        newTCPMsg(this.m_recvBytes, null);
+                        newTCPMsg(m_recvBytes, null);
 
-                    if (this.m_sendBytes.m_iLength == 0)
+                    if (m_sendBytes.m_iLength == 0)
                         SetAnswer("NO_ANSWER");
 
-                    stream.Write(this.m_sendBytes.m_bytes, 0, this.m_sendBytes.m_iLength);
+                    stream.Write(m_sendBytes.m_bytes, 0, m_sendBytes.m_iLength);
                 }
-
-                client.Close();
-
-                // Signal the calling thread to continue.
-                tcpClientConnected.Set();
             }
             catch
             {
             }
+            finally
+            {
+                // However the session ends, the client is closed and the calling thread continues.
+                if (client != null)
+                    client.Close();
+                tcpClientConnected.Set();
+            }
+        }
+
+        /// <summary>
+        /// Reads until count bytes have arrived or the client closes, and returns how many arrived.
+        /// </summary>
+        private static int ReadAll(NetworkStream stream, byte[] buffer, int count)
+        {
+            int total = 0;
+            int read = 1;
+            while (total < count && read != 0)
+            {
+                read = stream.Read(buffer, total, count - total);
+                total += read;
+            }
+            return total;
         }
 
         /// <summary>
@@ -157,10 +179,10 @@ namespace WeldaVel.BrilariaCommCS
         /// </summary>
         public void SetAnswer(string answer)
         {
-            Buffer.BlockCopy(BitConverter.GetBytes(answer.Length), 0, this.m_sendBytes.m_bytes, 0, 4);
-            Buffer.BlockCopy(Encoding.ASCII.GetBytes(answer), 0, this.m_sendBytes.m_bytes, 4, answer.Length);
+            Buffer.BlockCopy(BitConverter.GetBytes(answer.Length), 0, m_sendBytes.m_bytes, 0, 4);
+            Buffer.BlockCopy(Encoding.ASCII.GetBytes(answer), 0, m_sendBytes.m_bytes, 4, answer.Length);
 
-            this.m_sendBytes.m_iLength = 4 + answer.Length;
+            m_sendBytes.m_iLength = 4 + answer.Length;
         }
     }
 }

@@ -71,10 +71,8 @@ namespace WeldaVel
             if (hashErr == BrilariaReturn.OK)
             {
                 ini.WriteValue("VERSION", "BrilariaInstaller" + version, hash);
+                ini.WriteValue("VERSION", "BrilariaInstaller", hash);
             }
-            // This line runs even when hashing failed, and then writes whatever hash holds under
-            // the key without a version.
-            ini.WriteValue("VERSION", "BrilariaInstaller", hash);
             return hashErr;
         }
 
@@ -91,6 +89,10 @@ namespace WeldaVel
             if (subversion != "")
             {
                 ini.WriteValue("VERSION", version + "." + subversion, "OK");
+            }
+            else if (deliveryPath.EndsWith("FULL"))
+            {
+                ini.WriteValue("VERSION", version + "FULL", "OK");
             }
             else
             {
@@ -161,14 +163,13 @@ namespace WeldaVel
         public static String GetHashOfFolder(String path)
         {
             string hash;
-            BrilariaNotari.getHashOverFolder(path, out hash);
-            return hash;
+            // A folder that cannot be hashed gives null, never a hash.
+            return BrilariaNotari.getHashOverFolder(path, out hash) == BrilariaReturn.OK ? hash : null;
         }
         public static String GetHashOfFile(String file)
         {
             string hash;
-            BrilariaNotari.getHashOverFile(file, out hash);
-            return hash;
+            return BrilariaNotari.getHashOverFile(file, out hash) == BrilariaReturn.OK ? hash : null;
         }
 
         public static BrilariaReturn CheckHashOfInstaller(string installerFileName, out bool res)
@@ -177,7 +178,7 @@ namespace WeldaVel
             string hash;
             BrilariaReturn hashErr = checkOKhash(ini, "BrilariaInstaller", "0", out res, false);
 
-            if (res == false)
+            if (hashErr == BrilariaReturn.OK && res == false)
             {
                 hashErr = BrilariaNotari.getHashOverInstaller(installerFileName, out hash);
                 if (hashErr == BrilariaReturn.OK)

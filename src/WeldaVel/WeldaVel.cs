@@ -174,7 +174,7 @@ namespace WeldaVel{
 		/// </summary>
 		/// <param name="dirToCopy">Directory to copy.</param>
 		/// <param name="dirCopied">Destination directory.</param>
-		/// <returns>always 1.</returns>
+		/// <returns>1, or -1 if a file could not be copied.</returns>
 		public int CopyDirectory(string dirToCopy, string dirCopied)
 		{
 			return CopyDirectoryOnlyExtensions(dirToCopy, dirCopied, "*.*");
@@ -193,12 +193,14 @@ namespace WeldaVel{
 			}
 			
 			Directory.CreateDirectory(dirCopied);
+			int result = 1;
 
 			//open all dir to copy contents.
 			foreach (string dir in Directory.GetDirectories(dirToCopy))
 			{
 				// The destination name comes from the part after the last "\\" or "/".
-				CopyDirectoryOnlyExtensions(dir, dirCopied+"\\"+GetLastFolderRoot(dir), extensionToCopy, excludeDirectories);
+				if (CopyDirectoryOnlyExtensions(dir, dirCopied+"\\"+GetLastFolderRoot(dir), extensionToCopy, excludeDirectories) == -1)
+					result = -1;
 				
 			}
 
@@ -206,11 +208,12 @@ namespace WeldaVel{
 			foreach (string file in Directory.GetFiles(dirToCopy, extensionToCopy))
 			{
 				// File.Copy is called without overwrite. A file already at the destination makes
-				// CopyFile return -1, and that result is dropped, so the existing file stays.
-				this.CopyFile(file, dirCopied + "\\" + GetLastFolderRoot(file));
+				// CopyFile return -1, the existing file stays, and the whole copy gives -1.
+				if (this.CopyFile(file, dirCopied + "\\" + GetLastFolderRoot(file)) == -1)
+					result = -1;
 			}
 
-			return 1;
+			return result;
 		}
 
 		/// <summary>

@@ -70,6 +70,8 @@ namespace WeldaVel.Tests
         {
             Assert.Equal(BrilariaReturn.OK, BrilariaSmart.SetOkOfDelivery(this.Delivery("DAVIEW170.5")));
             Assert.Contains("170.5=OK", this.HashIni());
+            BrilariaSmart.SetOkOfDelivery(this.Delivery("DAVIEW170FULL"));
+            Assert.Contains("170FULL=OK", this.HashIni());
         }
 
         [Fact]

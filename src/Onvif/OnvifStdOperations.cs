@@ -49,7 +49,7 @@ namespace Onvif
         /// </summary>
         private WeldaVel.ONVIF_RETURN DoAction(BrilariaOnvifCamera onvifCam, int timeoutSeconds, out string response, ONVIF_SERVICE os, string opXML, string actId)
         {
-            WeldaVel.ONVIF_RETURN rc = DoAction2(onvifCam, timeoutSeconds, out response, os, opXML, actId);
+            WeldaVel.ONVIF_RETURN rc = DoActionOnce(onvifCam, timeoutSeconds, out response, os, opXML, actId);
 
             //Sometimes, some Onvif vendors reject the attempt with AUTHENTICATION_ERROR or UNKOWN_ERROR diminishing
             //the robustness of the operations. The first error happens sometimes with Samnsung cameras with router replay.
@@ -57,7 +57,7 @@ namespace Onvif
             if (rc == WeldaVel.ONVIF_RETURN.AUTHENTICATION_ERROR || rc == WeldaVel.ONVIF_RETURN.UNKOWN_ERROR)
             {
                 Thread.Sleep(200);
-                rc = DoAction2(onvifCam, timeoutSeconds, out response, os, opXML, actId);
+                rc = DoActionOnce(onvifCam, timeoutSeconds, out response, os, opXML, actId);
             }
 
             return rc;
@@ -68,7 +68,7 @@ namespace Onvif
         /// empty response, so callers never see an exception from here. Since the null camera and
         /// missing address cases also return UNKOWN_ERROR, DoAction retries them once as well.
         /// </summary>
-        private WeldaVel.ONVIF_RETURN DoAction2(BrilariaOnvifCamera onvifCam, int timeoutSeconds, out string response, ONVIF_SERVICE os, string opXML, string actId)
+        private WeldaVel.ONVIF_RETURN DoActionOnce(BrilariaOnvifCamera onvifCam, int timeoutSeconds, out string response, ONVIF_SERVICE os, string opXML, string actId)
         {
             try
             {

@@ -37,10 +37,7 @@ namespace Onvif
         /// <summary>
         /// Seconds to wait for the camera's clock when the time offset is read.
         /// </summary>
-        public static class ConvertFrom
-        {
-            public const int CONVERT_FROM_LOCAL = 5;
-        }
+        public const int dateAndTimeTimeoutSeconds = 5;
 
         /// <summary>
         /// Runs the request once and retries exactly once, after 200 ms, only when the result is

@@ -47,13 +47,13 @@ namespace WeldaVel
         /// </summary>
         private void initTimeOffset()
         {
-            Onvif.OnvifStdOperations onvifPtzService = new Onvif.OnvifStdOperations();
+            Onvif.OnvifStdOperations onvifOperations = new Onvif.OnvifStdOperations();
             // Authentication is switched off for this one request and set back to the value the
             // constructor was given afterwards.
             bool bAuth = this.authentication;
             this.authentication = false;
             string xmlResponse;
-            onvifPtzService.GetDateAndTime(this, Onvif.OnvifStdOperations.ConvertFrom.CONVERT_FROM_LOCAL, out xmlResponse);
+            onvifOperations.GetDateAndTime(this, Onvif.OnvifStdOperations.dateAndTimeTimeoutSeconds, out xmlResponse);
 
             if (xmlResponse.IndexOf("tt:LocalDateTime") != -1)
             {

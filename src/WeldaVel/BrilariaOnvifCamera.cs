@@ -88,7 +88,7 @@ namespace WeldaVel
             }
             else
             {
-                this.timeOffset = this.timeOffset = TimeSpan.Zero;
+                this.timeOffset = TimeSpan.Zero;
             }
 
             this.authentication = bAuth;

@@ -23,25 +23,25 @@ class BrilariaXML
     public static string RemoveIllegalXMLCharacters(string Content)
         {
         StringBuilder SB = new StringBuilder();
-        char architecture = '\u0000';
+        char character = '\u0000';
         // Both null and empty input give an empty string, never null.
         if (Content == null || Content == String.Empty)
             { return String.Empty; }
 
         for (int i = 0; i <= Content.Length - 1; i++)
             {
-            architecture = Content[i];
+            character = Content[i];
 
             // The kept ranges are tab, line feed, carriage return and the character ranges XML
             // allows. A character above 0xFFFF is two surrogate halves, kept only as a pair.
-            if (Microsoft.VisualBasic.Strings.AscW(architecture) == 9 |
-                Microsoft.VisualBasic.Strings.AscW(architecture) == 10 |
-                Microsoft.VisualBasic.Strings.AscW(architecture) == 13 |
-                (Microsoft.VisualBasic.Strings.AscW(architecture) >= 0x20 & Microsoft.VisualBasic.Strings.AscW(architecture) <= 0xD7FF) |
-                (Microsoft.VisualBasic.Strings.AscW(architecture) >= 0xE000 & Microsoft.VisualBasic.Strings.AscW(architecture) <= 0xFFFD) |
+            if (Microsoft.VisualBasic.Strings.AscW(character) == 9 |
+                Microsoft.VisualBasic.Strings.AscW(character) == 10 |
+                Microsoft.VisualBasic.Strings.AscW(character) == 13 |
+                (Microsoft.VisualBasic.Strings.AscW(character) >= 0x20 & Microsoft.VisualBasic.Strings.AscW(character) <= 0xD7FF) |
+                (Microsoft.VisualBasic.Strings.AscW(character) >= 0xE000 & Microsoft.VisualBasic.Strings.AscW(character) <= 0xFFFD) |
                 char.IsSurrogatePair(Content, i) | (i > 0 && char.IsSurrogatePair(Content, i - 1)))
                 {
-                SB.Append(architecture);
+                SB.Append(character);
                 }
             }
         return SB.ToString();

@@ -281,7 +281,6 @@ static class BrilariaSoap
         // The read buffer matches the socket's receive buffer size, so one Read can drain what the
         // socket holds.
         Byte[] readBytes = new byte[streamSize];
-        System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
         int clength; 
         int msglength;
         int readBytesSize;

@@ -59,7 +59,7 @@ namespace WeldaVel.BrilariaCommCS
                 server.Start();
 
                 this.m_bListen = true;
-                bool timeout = false;
+                bool clientHandled = false;
                 // Enter the listening loop.
                 while (this.m_bListen)
                 {
@@ -73,12 +73,12 @@ namespace WeldaVel.BrilariaCommCS
 
                     // Wait until a connection is made and processed before
                     // continuing.
-                    timeout = false;
+                    clientHandled = false;
                     // Waits in 1 s steps until the client is handled, or issues a new accept after
                     // about 15 s even when the previous one is still pending.
-                    for (int count = 1; !timeout; count++)
+                    for (int count = 1; !clientHandled; count++)
                     {
-                        timeout = tcpClientConnected.WaitOne(1000); // 1 second timeout
+                        clientHandled = tcpClientConnected.WaitOne(1000); // 1 second timeout
                         if (count > 15)
                             break;
                         if (!this.m_bListen)

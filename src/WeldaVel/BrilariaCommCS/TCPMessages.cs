@@ -122,7 +122,7 @@ namespace WeldaVel.BrilariaCommCS
                 m_sendBytes = new BrilariaBytesComm();
 
                 // The prefix and the payload may each arrive over several reads.
-                while (ReadAll(stream, m_sizeBytes, 4) == 4)
+                while (ReadAll(stream, m_sizeBytes, m_sizeBytes.Length) == m_sizeBytes.Length)
                 {
                     int length = BitConverter.ToInt16(m_sizeBytes, 0);
                     // A length that does not fit the 1024-byte buffer ends the session.

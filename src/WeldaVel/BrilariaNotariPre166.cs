@@ -12,10 +12,10 @@ namespace WeldaVel {
                 return BrilariaReturn.FILE_NOT_FOUND;
             }
 
-            MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
-            res = calculateFolderContentsHash(ref x, path);
-            res = getStringHash(ref x, res);
+            res = calculateFolderContentsHash(ref md5, path);
+            res = getStringHash(ref md5, res);
 
             return BrilariaReturn.OK;
         }
@@ -27,10 +27,10 @@ namespace WeldaVel {
                 return BrilariaReturn.FILE_NOT_FOUND;
             }
 
-            MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
-            res = calculateFileHash(ref x, path);
-            res = getStringHash(ref x, res);
+            res = calculateFileHash(ref md5, path);
+            res = getStringHash(ref md5, res);
 
             return BrilariaReturn.OK;
         }
@@ -42,10 +42,10 @@ namespace WeldaVel {
                 return BrilariaReturn.FILE_NOT_FOUND;
             }
 
-            MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
-            res = calculateFileHash(ref x, filename);
-            res = getStringHash(ref x, res);
+            res = calculateFileHash(ref md5, filename);
+            res = getStringHash(ref md5, res);
 
             return BrilariaReturn.OK;
         }

@@ -155,10 +155,10 @@ namespace WeldaVel{
         private static string getStringHash(ref MD5CryptoServiceProvider md5, string s){
             string hash = "";
 
-            Byte[] hash1 = Encoding.UTF8.GetBytes(s);
-            Byte[] hash2 = md5.ComputeHash(hash1);
+            Byte[] sAsByte = Encoding.UTF8.GetBytes(s);
+            Byte[] tHash = md5.ComputeHash(sAsByte);
 
-            foreach (Byte h in hash2)
+            foreach (Byte h in tHash)
                 hash += string.Format("{0:X2}", h);
 
             return hash;

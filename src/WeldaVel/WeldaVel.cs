@@ -98,7 +98,7 @@ namespace WeldaVel{
                 
                 // This is an ordinal, case-sensitive comparison, so sHash must be given in
                 // uppercase hex.
-                return hash == sHash ? true : false ;
+                return hash == sHash;
 			}else
 				return false;
 		}

@@ -80,7 +80,6 @@ namespace WeldaVel
         {
             string subversion = ""; string iniContainingFolder = deliveryPath + "\\..\\Basic Install";
             string version = ExtractFirstNumberFoundInString(iniContainingFolder).ToString();
-            BrilariaReturn hashErr = BrilariaReturn.OK;
             if (deliveryPath.Contains("."))
             {
                 subversion = ExtractLastNumberFoundInString(deliveryPath).ToString();
@@ -98,7 +97,7 @@ namespace WeldaVel
             {
                 ini.WriteValue("VERSION", version, "OK");
             }
-            return hashErr;
+            return BrilariaReturn.OK;
         }
         /// <summary>
         /// Sets res to true when an "OK" marker is accepted or the stored hash matches. Versions

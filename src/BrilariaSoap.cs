@@ -39,12 +39,12 @@ static class BrilariaSoap
             // connection.
             NetworkStream stream = SendSOAPBytes(msg, ref sock, timeoutSeconds);
             temp = getSOAPAnswer(ref stream, sock.ReceiveBufferSize, timeoutSeconds);
-            // Every failure path closes the socket and returns an empty string instead of throwing.
             sock.Close();
             return temp;
             }
         catch
             {
+            // Every failure path closes the socket and returns an empty string instead of throwing.
             if (sock != null)
                 { sock.Close(); }
             return "";
